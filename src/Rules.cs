@@ -688,3 +688,6 @@ internal static class Roads
         => road == Stone ? 0.3f : road == Gravel ? 0.25f : rut ? 0.15f : 0f;
 
 }
+
+/// <summary>What a region's ground is, as far as trails go: Surface.SoilOf gives it from the biome.</summary>
+internal enum Soil { Earth, Sand, Snow }

@@ -173,4 +173,10 @@ namespace Trails
     {
         public int? Order;
     }
+
+    /// How fast a trail wears in: the index into Plugin.WearScales.
+    internal enum WearRate { Slow, Normal, Fast, VeryFast }
+
+    /// How fast an unwalked trail grows back: the index into Plugin.HalfLives.
+    internal enum Growth { Off, Slow, Normal, Fast }
 }
