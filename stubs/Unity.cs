@@ -11,7 +11,7 @@ namespace UnityEngine
         static int lastId;
         readonly int id = ++lastId;
         internal bool destroyed;
-        public string name = "";
+        public virtual string name { get; set; } = "";
 
         public int GetInstanceID() { return id; }
         public override string ToString() { return name; }
@@ -149,6 +149,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
         internal bool awake;
 
         public T GetComponent<T>() where T : class { return gameObject.GetComponent<T>(); }

@@ -14,9 +14,9 @@ public static class World
     public static Terminal Console { get; private set; }
 
     /// A solo world, or a client's with the host as its peer.
-    public static void Start(bool server = true)
+    public static void Start(bool server = true, string language = "English")
     {
-        Localization.instance = new Localization();
+        Localization.instance = new Localization { m_language = language };
         WorldGenerator.instance = new WorldGenerator();
         prefabs = new GameObject("prefabs");
         prefabs.SetActive(false);
@@ -122,7 +122,7 @@ public static class World
     public static float Walk(float x, float z)
     {
         var player = Player.m_localPlayer;
-        player.m_moveTarget = new Vector3(x, 0f, z);
+        player.m_moveTarget = new Vector3(x, player.transform.position.y, z);
         var seconds = 0f;
         for (var frames = 0; player.m_moveTarget != null && frames < 100000; frames++, seconds += FrameTime) Frame();
         return seconds;
