@@ -70,6 +70,32 @@ namespace Trails.Tests
             World.Wait(0.5f);
         }
 
+        /// The host's rules as a host of that version writes them.
+        internal static ZPackage HostRules(int version = 5, int runBonus = 10, int staminaSaving = 15, int roadStep = 5)
+        {
+            var rules = new ZPackage();
+            rules.Write(version);
+            rules.Write(true);
+            rules.Write(runBonus);
+            rules.Write(staminaSaving);
+            rules.Write(false);
+            rules.Write(true);
+            rules.Write(roadStep);
+            rules.Write(true);
+            rules.Write(true);
+            rules.Write(false);
+            return rules;
+        }
+
+        /// Off a crop at the origin and back on it, standing still long enough to be sampled each time.
+        internal static void StepOffAndOn()
+        {
+            World.Walk(3f, 0f);
+            World.Wait(0.3f);
+            World.Walk(0f, 0f);
+            World.Wait(0.3f);
+        }
+
         /// The last message sent to other peers under that name.
         internal static ZPackage Sent(string method) => Rpc.m_sent.Last(m => m.method == method).package;
 

@@ -223,7 +223,7 @@ namespace Trails.Tests
                 var trampled = Walkers.Trampled;
                 World.Wait(0.5f);
                 Assert.Equal(planted + System.TimeSpan.FromSeconds(300).Ticks, zdo.GetLong(ZDOVars.s_plantTime));
-                for (var i = 0; i < 4; i++) { World.Walk(3f, 0f); World.Walk(0f, 0f); World.Wait(0.3f); }
+                for (var i = 0; i < 4; i++) Game.StepOffAndOn();
                 Assert.False(zdo.IsValid());
                 Assert.True(crop == null);
                 Assert.Equal(trampled + 5, Game.Number(Game.Status(), "trampled "));
@@ -388,6 +388,61 @@ namespace Trails.Tests
             finally
             {
                 Leash.Api.Pens.Clear();
+            }
+        }
+
+        [Fact]
+        public void Clients_StepsRoadsPaintAndRoofsReachTheHost()
+        {
+            ZPackage steps, road, job, painted, cover;
+            byte[] cells;
+            long key;
+            using (new Game())
+            {
+                ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = 3003, m_refPos = new Vector3(60f, 0f, 0f) });
+                ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = 2002, m_refPos = new Vector3(5f, 0f, 0f) });
+                World.Type("devcommands");
+                World.Type("trails stamp 45 3");
+                Game.Go(500f, 500f);
+                World.Wait(7f);
+                Assert.All(Game.Rpc.m_sent.Where(m => m.method == Painter.PaintRpc), m => Assert.Equal(2002L, m.target));
+                job = Game.Sent(Painter.PaintRpc);
+                key = TrailRegion.Loaded.Keys.First();
+                cells = TrailRegion.Loaded[key].GetComponent<ZNetView>().GetZDO().GetByteArray(Prefabs.CellsHash);
+            }
+            using (new Game(server: false))
+            {
+                Game.Rpc.Deliver(World.HostID, Rules.RulesRpc, Game.HostRules());
+                World.Walk(10f, 0f);
+                World.Wait(5f);
+                steps = Game.Sent(Host.StepsRpc);
+                World.Build(RoadPieces.GravelName);
+                road = Game.Sent(Host.RoadRpc);
+                Game.Rpc.Deliver(World.HostID, Painter.PaintRpc, job);
+                World.Wait(3f);
+                painted = Game.Sent(Host.PaintedRpc);
+                var zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero, Prefabs.RegionHash);
+                zdo.Set(Prefabs.KeyHash, key);
+                zdo.Set(Prefabs.CellsHash, cells);
+                var roof = new GameObject("roof") { layer = LayerMask.NameToLayer("piece") };
+                roof.AddComponent<BoxCollider>().size = new Vector3(80f, 0.2f, 80f);
+                roof.transform.position = new Vector3(0f, 3f, 0f);
+                World.Wait(3f);
+                cover = Game.Sent(Host.CoverRpc);
+            }
+            using (new Game())
+            {
+                World.Type("devcommands");
+                World.Type("trails stamp 45 3");
+                Game.Go(500f, 500f);
+                foreach (var (method, package) in new[] { (Host.StepsRpc, steps), (Host.RoadRpc, road), (Host.PaintedRpc, painted), (Host.CoverRpc, cover) })
+                    Game.Rpc.Deliver(2002, method, package);
+                World.Wait(6f);
+                var host = Game.Status().Split("host: ")[1];
+                Assert.True(Game.Number(host, "painted ") > 0);
+                Assert.True(Game.Number(host, "road cells ") > 0);
+                Assert.True(TrailRegion.WearAt(new Vector3(8f, 0f, 0f)) > 0f);
+                Assert.Contains(TrailRegion.Loaded[key].Data.Cells.Values, cell => cell.Covered);
             }
         }
     }
