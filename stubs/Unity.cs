@@ -14,7 +14,6 @@ namespace UnityEngine
         public virtual string name { get; set; } = "";
 
         public int GetInstanceID() { return id; }
-        public override string ToString() { return name; }
 
         public static bool operator ==(Object a, Object b)
         {
