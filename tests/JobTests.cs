@@ -20,6 +20,8 @@ namespace Trails.Tests
                 Assert.Contains("Trails 0.3.0", game.Log);
                 Assert.DoesNotContain("Warning", game.Log);
                 Assert.Equal(14, new Harmony(Plugin.Guid).GetPatchedMethods().Count());
+                Assert.NotNull(ZNetScene.instance.GetPrefab(Prefabs.RegionHash));
+                Assert.Equal(20, ObjectDB.instance.m_terrainOpsByHash.Values.Count(op => op.name.StartsWith("welvotra_trails_paint_")));
                 Assert.Equal(15, File.ReadAllLines(game.ConfigFile).Count(line => line.Contains(" = ")));
                 Assert.Contains("В мультиплеере действует значение хоста.", File.ReadAllText(game.ConfigFile));
                 Game.Stamp(45);
@@ -65,6 +67,19 @@ namespace Trails.Tests
                 Game.Rpc.Deliver(World.HostID, Rules.RulesRpc, rules);
                 Assert.Single(Regex.Matches(game.Log, "host rules: trails on, run \\+10%"));
                 Assert.StartsWith("trails 0.3.0: on", Game.Status());
+            }
+        }
+
+        [Fact]
+        public void J2_AClientClampsTheRulesAndTurnsOffForAnotherVersion()
+        {
+            using (var game = new Game(server: false))
+            {
+                Game.Rpc.Deliver(World.HostID, Rules.RulesRpc, Game.HostRules(runBonus: 500, staminaSaving: -5, roadStep: 80));
+                Assert.Equal((100, 0, 50), (Rules.RunBonus, Rules.StaminaSaving, Rules.RoadStep));
+                Game.Rpc.Deliver(World.HostID, Rules.RulesRpc, Game.HostRules(version: 4));
+                Assert.Contains("the host's Trails is of another version", game.Log);
+                Assert.StartsWith("trails 0.3.0: off", Game.Status());
             }
         }
 
