@@ -331,6 +331,8 @@ namespace Trails.Tests
                 Assert.Matches(@"^trails: \d+ cells \+45$", Last);
                 World.Wait(7f);
                 Assert.Contains("wear here 45.0", Game.Status());
+                // The brush's edge gets its weight's share of the 45, not the whole of it.
+                Assert.InRange(TrailRegion.WearAt(new Vector3(2f, 0f, 0f)), 25f, 35f);
                 World.Type("trails clear 4");
                 Assert.Matches(@"^trails: \d+ cells cleared \(roads too\)$", Last);
                 World.Wait(15f);

@@ -177,9 +177,9 @@ namespace Trails {
       Grid.Brush(x, z, w, radius, Surface.Flat, brush);
       var list = new List<KeyValuePair<long, float>>();
       foreach (var step in brush)
-        list.Add(new KeyValuePair<long, float>(step.Key, Mathf.Min(JobTimeout, amount * Mathf.Clamp01(step.Value * 1.5f))));
+        list.Add(new KeyValuePair<long, float>(step.Key, Mathf.Clamp01(step.Value * 1.5f)));
       for (float left = amount; left > 0f; left -= JobTimeout) {
-        float share = Mathf.Min(JobTimeout, left) / Mathf.Min(JobTimeout, amount);
+        float share = Mathf.Min(JobTimeout, left);
         var part = new List<KeyValuePair<long, float>>();
         foreach (var step in list) part.Add(new KeyValuePair<long, float>(step.Key, step.Value * share));
         Add(world, part);
