@@ -147,10 +147,10 @@ namespace Trails {
 
     // Levels: 0 none, otherwise the cell keeps the highest level it was given.
     internal static int SetRoad(Vector3 world, float radius, byte level) {
-      double x, z, w;
-      if (ZDOMan.instance == null || !Surface.ToGrid(world, out x, out z, out w)) return 0;
+      double x, y, z;
+      if (ZDOMan.instance == null || !Surface.ToGrid(world, out x, out y, out z)) return 0;
       var list = new List<KeyValuePair<long, float>>();
-      Grid.Brush(x, z, w, Mathf.Max(0f, radius - 0.9f), Surface.Flat, list);
+      Grid.Brush(x, y, z, Mathf.Max(0f, radius - 0.9f), Surface.Flat, list);
       int changed = 0; Region last = null; long lastKey = long.MinValue;
       foreach (var step in list) {
         long rk = Grid.RegionOf(step.Key);
@@ -171,10 +171,10 @@ namespace Trails {
 
     // Adds wear over a brush, split into steps no larger than one step may carry.
     internal static int Stamp(Vector3 world, float radius, float amount) {
-      double x, z, w;
-      if (!Surface.ToGrid(world, out x, out z, out w)) return 0;
+      double x, y, z;
+      if (!Surface.ToGrid(world, out x, out y, out z)) return 0;
       var brush = new List<KeyValuePair<long, float>>();
-      Grid.Brush(x, z, w, radius, Surface.Flat, brush);
+      Grid.Brush(x, y, z, radius, Surface.Flat, brush);
       var list = new List<KeyValuePair<long, float>>();
       foreach (var step in brush)
         list.Add(new KeyValuePair<long, float>(step.Key, Mathf.Clamp01(step.Value * 1.5f)));

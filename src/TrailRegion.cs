@@ -81,9 +81,9 @@ namespace Trails
         internal static float Sample(Vector3 world, out byte road)
         {
             road = 0;
-            if (Loaded.Count == 0 || !Surface.ToGrid(world, out var position, out var lat, out var lon)) return 0f;
+            if (Loaded.Count == 0 || !Surface.ToGrid(world, out var x, out var y, out var z)) return 0f;
             var flat = Surface.Flat;
-            Grid.Brush(position, lat, lon, 0.3, flat, brush);
+            Grid.Brush(x, y, z, 0.3, flat, brush);
             var sum = 0f;
             var weight = 0f;
             var region = long.MinValue;
