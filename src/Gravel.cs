@@ -103,7 +103,7 @@ namespace Trails
           var dy = Next(ref rng) - 0.5f;
           float size = Mathf.Lerp(0.035f, 0.085f, Next(ref rng) * Next(ref rng)); // toward small, never off
           var squash = Mathf.Lerp(0.45f, 0.75f, Next(ref rng));
-          var spin = Quaternion.AngleAxis(Next(ref rng) * 360f, up) * Quaternion.AngleAxis((Next(ref rng) - 0.5f) * RemakeEvery, tangent);
+          var spin = Quaternion.AngleAxis(Next(ref rng) * 360f, up) * Quaternion.AngleAxis((Next(ref rng) - 0.5f) * 30f, tangent);
           var half = size * squash * 0.35f;
           Pebble(
               at + tangent * dx + bitangent * dy - up * half,

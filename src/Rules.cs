@@ -417,7 +417,7 @@ internal static class Walkers
                     easeSum += Roads.CartEase(cartRoad, wear >= Stages.PaintSteps[1]);
                     easeWheels++;
                     if (moving)
-                        Walk(wheel.GetInstanceID(), hit.point, SampleEvery, 1f, flat);
+                        Walk(wheel.GetInstanceID(), hit.point, 0.2f, 1f, flat);
                 }
                 if (easeWheels > 0 && easeSum > 0f)
                     CartFactor[cart.GetInstanceID()] = 1f - easeSum / easeWheels;
