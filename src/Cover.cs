@@ -53,7 +53,7 @@ namespace Trails
         // Roads are left to Roads.
         if (kv.Value.Road != 0) continue;
         // A lightly worn, unpainted cell that is not marked covered is left alone.
-        if (kv.Value.Painted == 0 && kv.Value.Wear < 4f && !kv.Value.Covered) continue;
+        if (kv.Value.Painted == 0 && kv.Value.Wear < Stages.ThinStart && !kv.Value.Covered) continue;
         if (!Surface.Ground(Grid.FromLocal(key, kv.Key), out var ground)) continue;
         // The ray starts just below the ground and looks straight up.
         var up = sphere ? ground.normalized : Vector3.up;

@@ -320,7 +320,7 @@ namespace Trails {
         Region other;
         RegionData there = rk == region ? data : regions.TryGetValue(rk, out other) ? other.Data : null;
         RegionData.Cell was;
-        if (there == null || !there.Cells.TryGetValue(Grid.Local(cell), out was) || !(was.Wear >= 4f) && was.Road == 0)
+        if (there == null || !there.Cells.TryGetValue(Grid.Local(cell), out was) || !(was.Wear >= Stages.ThinStart) && was.Road == 0)
           return cell;
       }
       return 0;

@@ -36,8 +36,8 @@ namespace Trails
             view.m_type = ZDO.ObjectType.Default;
             region.AddComponent<TrailRegion>();
 
-            for (var a = 0; a <= 4; a++)
-                for (var b = 0; b <= 4; b++)
+            for (var a = 0; a <= Stages.MaxPaint; a++)
+                for (var b = 0; b <= Stages.MaxPaint; b++)
                 {
                     if (a == b) continue;
                     var effect = new GameObject(PaintName(a, b));
