@@ -53,7 +53,7 @@ namespace Trails {
     internal static int RegionCount { get { Index(); return regions.Count; } }
 
     private static double DayLength =>
-      (UnityEngine.Object)EnvMan.instance != null && EnvMan.instance.m_dayLengthSec > 0
+      EnvMan.instance != null && EnvMan.instance.m_dayLengthSec > 0
         ? EnvMan.instance.m_dayLengthSec : 1800.0;
     private static double Now => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0;
     private static ushort Today => (ushort)(long)(Now / DayLength);

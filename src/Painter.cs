@@ -107,7 +107,7 @@ namespace Trails {
       TerrainOp op = Prefabs.Paint(job.From, job.To);
       if (op == null) return true;
       if (ObjectDB.instance != null) Prefabs.RegisterObjects(ObjectDB.instance);
-      UnityEngine.Object.Instantiate(((Component)op).gameObject, point, Quaternion.identity);
+      UnityEngine.Object.Instantiate(op.gameObject, point, Quaternion.identity);
       Painted++; now = job.To;
       return true;
     }

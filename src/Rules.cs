@@ -353,14 +353,13 @@ internal static class Walkers
         seen.Clear();
 
         // The weather is global: it does not wait for a patch of ground to measure it.
-        Player lp0 = Player.m_localPlayer;
-        if (lp0 != null)
+        Player lp = Player.m_localPlayer;
+        if (lp != null)
         {
             bool wet = EnvMan.instance != null && EnvMan.instance.GetCurrentEnvironment() is { m_isWet: true };
             Wet = Mathf.Clamp01(Wet + (wet ? dt / WetIn : -dt / DryIn));
         }
 
-        Player lp = Player.m_localPlayer;
         if (lp != null && !lp.IsAttached() && !lp.IsDebugFlying() && Surface.OnTerrain(lp))
         {
             Vector3 foot = lp.transform.position;

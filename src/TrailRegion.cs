@@ -73,8 +73,7 @@ namespace Trails
         // gives the strongest road among the cells that weigh over half.
         internal static float WearAt(Vector3 world)
         {
-            byte road;
-            return Sample(world, out road);
+            return Sample(world, out _);
         }
 
         static readonly List<KeyValuePair<long, float>> brush = new List<KeyValuePair<long, float>>();
